@@ -14,7 +14,7 @@ namespace Lordalix
     {
         static void Main(string[] args)
         {
-            Config config = Config.Instance;
+            Config.Config config = Config.Config.Instance;
             config.Items.Add(new ConfigItem("Host", "host", "The host address of the server", true, true));
             config.Items.Add(new ConfigItem("User", "user", "The user to login", true, true));
             config.Items.Add(new ConfigItem("Password", "password", "The password for login", true, true));
@@ -135,8 +135,7 @@ namespace Lordalix
             }
             catch (TimeoutException e)
             {
-                // No separator is added, so the message follows "Timeout" directly.
-                Prtg prtg = new Prtg("Timeout" + e.Message, true);
+                Prtg prtg = new Prtg("Timeout: " + e.Message, true);
                 Console.WriteLine(prtg);
             }
             catch (NaAuthException e)
