@@ -35,16 +35,7 @@ namespace Lordalix
                 return;
             }
 
-            string host = (string)config["Host"];
-            string user = (string)config["User"];
-            string pass = (string)config["Password"];
-            int port = (int)config["port"];
-            string sensorid = (string)config["sensorid"];
-            int timeout = (int)config["Timeout"];
-
             Logger logger = Utils.CreateLogger(config);
-            // The HTTPS option is stored as an integer, so any nonzero value enables it.
-            Boolean https = Convert.ToBoolean(config["https"]);
             string uuid = config["UUID"] as string;
 
             try
