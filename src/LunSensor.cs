@@ -85,7 +85,7 @@ namespace Lordalix
                 ulong sizeFree = size > sizeUsed ? size - sizeUsed : 0;
                 // Float division avoids integer truncation: 25 free of 100 gives 25.0, where ulong
                 // division would give 0. A size of 0 gives NaN (0/0), not an exception.
-                float percentFree = ((float)sizeFree / (float)size) * 100;
+                float percentFree = ((float)sizeFree / size) * 100;
 
                 output.Results.Add(new Result("Bytes free", sizeFree) { Unit = UnitType.BytesDisk, DecimalMode = DecimalModeType.One });
                 output.Results.Add(new Result("Bytes free %", percentFree) { Unit = UnitType.Percent, DecimalMode = DecimalModeType.One });
